@@ -213,7 +213,7 @@ public sealed class AddinRuntime
                 var version = Assembly.GetExecutingAssembly().GetName().Version!.ToString(3);
                 // RunAsync gets the data folder, the version, the current UTC time and a delegate
                 // that sends the body; only a true result is logged.
-                if (InstallPulse.RunAsync(DataDirectory, version, DateTimeOffset.UtcNow, body => InstallPulse.SendAsync("https://api.fieldcloud.example", version, body)).GetAwaiter().GetResult())
+                if (InstallPulse.RunAsync(DataDirectory, version, DateTimeOffset.UtcNow, body => InstallPulse.SendAsync(Environment.GetEnvironmentVariable("ZALLANOR_API_URL") ?? "https://api.fieldcloud.example", version, body)).GetAwaiter().GetResult())
                     Log("Pulso de instalación enviado.");
             }
             catch (Exception e) { Log("Pulso de instalación: " + e.Message); }
@@ -231,7 +231,7 @@ public sealed class AddinRuntime
         PersistBridgeToken();
         // The cloud client keeps its session in sesion.bin in the data folder; the updater shares
         // that client and logs through Log.
-        Cloud = new CloudClient(Path.Combine(DataDirectory, "sesion.bin"));
+        Cloud = new CloudClient(Path.Combine(DataDirectory, "sesion.bin"), Environment.GetEnvironmentVariable("ZALLANOR_API_URL") ?? CloudClient.DefaultBaseUrl);
         Updates = new ArcGisUpdater(Cloud, DataDirectory, Assembly.GetExecutingAssembly().GetName().Version!.ToString(3), Log, null);
     }
 

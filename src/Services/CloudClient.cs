@@ -228,6 +228,58 @@ public sealed class CloudClient : IDisposable
     }
 
     /// <summary>
+    /// Loads the session saved by an earlier sign-in, if it was made against this same address and
+    /// its refresh token has not expired; an expired access token is refreshed by the next request.
+    /// A missing or unreadable file leaves the client signed out.
+    /// </summary>
+    public async Task RestoreSessionAsync(CancellationToken cancellationToken = default)
+    {
+        if (_session is not null || !File.Exists(_sessionFilePath))
+        {
+            return;
+        }
+        var change = BeginSessionChange();
+        var bytes = WindowsCredentialProtection.Unprotect(await File.ReadAllBytesAsync(_sessionFilePath, cancellationToken));
+        try
+        {
+            var session = JsonSerializer.Deserialize<CloudSession>(bytes, JsonOptions);
+            if (session is null || session.BaseUrl != _baseUrl || session.RefreshExpiresAt <= DateTimeOffset.UtcNow)
+            {
+                return;
+            }
+            lock (_sessionSync)
+            {
+                if (_sessionRevision == change.Revision && ReferenceEquals(_session, change.Session))
+                {
+                    _session = session;
+                }
+            }
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(bytes);
+        }
+    }
+
+    /// <summary>
+    /// Forgets the session here and on disk; requests still running fail with an account-changed
+    /// error.
+    /// </summary>
+    public Task SignOutAsync()
+    {
+        lock (_sessionSync)
+        {
+            _sessionRevision++;
+            _session = null;
+            if (File.Exists(_sessionFilePath))
+            {
+                File.Delete(_sessionFilePath);
+            }
+        }
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
     /// A single request capped at 500 items; no cursor is followed. Each item needs a string id and
     /// originalName and a numeric sizeBytes.
     /// </summary>
