@@ -1,0 +1,48 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+
+namespace ZallaNor.ArcGISPro.Tests;
+
+/// <summary>Starts the cloud replacement of stubs/ on a free port and trusts its certificate for the run.</summary>
+public sealed class CloudServerFixture : IDisposable
+{
+    private readonly Process _server;
+    private readonly X509Certificate2 _certificate;
+
+    public CloudServerFixture()
+    {
+        var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var certificate = Path.Combine(Path.GetTempPath(), "zallanor-test-" + port + ".pem");
+        var configuration = AppContext.BaseDirectory.Contains("Release") ? "Release" : "Debug";
+        _server = Process.Start(new ProcessStartInfo("dotnet")
+        {
+            ArgumentList = { Path.Combine(root, "stubs/CloudServer/bin", configuration, "net10.0/CloudServer.dll"), port.ToString(), Path.Combine(root, "stubs/CloudServer/sample"), certificate },
+            RedirectStandardOutput = true
+        })!;
+        _server.StandardOutput.ReadLine();
+        _certificate = X509Certificate2.CreateFromPem(File.ReadAllText(certificate));
+        using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(_certificate);
+        Url = "https://127.0.0.1:" + port;
+    }
+
+    public string Url { get; }
+
+    public void Dispose()
+    {
+        using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+        {
+            store.Open(OpenFlags.ReadWrite);
+            store.Remove(_certificate);
+        }
+        _server.Kill();
+        _server.Dispose();
+    }
+}

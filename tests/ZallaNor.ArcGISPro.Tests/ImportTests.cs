@@ -1,0 +1,54 @@
+using ArcGIS.Desktop.Mapping;
+using ZallaNor.ArcGISPro.Services;
+
+namespace ZallaNor.ArcGISPro.Tests;
+
+public sealed class ImportTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("zallanor-import").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    private string Write(string name, string json)
+    {
+        var path = Path.Combine(_folder, name);
+        File.WriteAllText(path, json);
+        return path;
+    }
+
+    [Fact]
+    public async Task PackageGeoJsonBecomesAMapLayerAndDuplicatesFollowTheChoice()
+    {
+        var file = Write("pozos.geojson", """{"type":"FeatureCollection","features":[{"type":"Feature","geometry":{"type":"Point","coordinates":[-3.7,40.4]},"properties":{"n":1}}]}""");
+        var sources = await ZallaNorPackage.ExtractAsync(file, _folder);
+        var map = ArcGIS.Desktop.Core.Project.Current.GetItems<MapProjectItem>().First().GetMap();
+        var before = map.GetLayersAsFlattenedList().Count;
+
+        var first = await ArcGisImporter.ImportManyAsync(sources, DuplicateImportBehavior.Skip, null, default);
+        var again = await ArcGisImporter.ImportManyAsync(sources, DuplicateImportBehavior.Skip, null, default);
+        await ArcGisImporter.ImportManyAsync(sources, DuplicateImportBehavior.ReplaceExisting, null, default);
+
+        Assert.Equal("Mapa", first.Destination.MapName);
+        Assert.Equal("success", Status(first));
+        Assert.Equal("skipped", Status(again));
+        Assert.Equal(before + sources.Count, map.GetLayersAsFlattenedList().Count);
+        Assert.All(await ArcGisImporter.AlreadyImportedAsync(sources), Assert.True);
+    }
+
+    [Fact]
+    public async Task AnInvalidGeoJsonIsReportedAsAnErrorAndAStopCancelsTheRest()
+    {
+        var bad = new LayerSource(Write("mixto.geojson", """{"type":"FeatureCollection","features":[{"type":"Feature","geometry":{"type":"Point","coordinates":[0,0]},"properties":{}},{"type":"Feature","geometry":{"type":"LineString","coordinates":[[0,0],[1,1]]},"properties":{}}]}"""), "mixto", "geojson");
+        var result = await ArcGisImporter.ImportManyAsync(new[] { bad }, DuplicateImportBehavior.Skip, null, default);
+        Assert.Equal("error", Status(result));
+
+        using var stop = new CancellationTokenSource();
+        stop.Cancel();
+        var stopped = await ArcGisImporter.ImportManyAsync(new[] { bad }, DuplicateImportBehavior.Skip, null, stop.Token);
+        Assert.True(stopped.Cancelled);
+        Assert.Equal("cancelled", Status(stopped));
+    }
+
+    private static string Status(ImportBatch batch) =>
+        System.Text.Json.JsonSerializer.SerializeToElement(Assert.Single(batch.Results)).GetProperty("status").GetString()!;
+}
