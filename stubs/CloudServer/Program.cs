@@ -186,6 +186,45 @@ app.MapPost("/v1/integrations/arcgis/installs", (JsonObject body) =>
     return Results.Json(new { status = "recorded" }, statusCode: 202);
 });
 
+// Layout templates of each organization, saved by PUT; a stale revision is refused.
+var templates = new ConcurrentDictionary<(string Organization, string Id), JsonObject>();
+
+app.MapGet("/v1/integrations/arcgis/layout-templates", (HttpRequest http) =>
+{
+    var (_, organization, failure) = Account(http);
+    if (failure is not null) return failure;
+    var all = templates.Where(t => t.Key.Organization == organization).Select(t => t.Value).OrderBy(t => t["name"]!.GetValue<string>()).ToList();
+    var offset = int.TryParse(http.Query["offset"], out var o) ? o : 0;
+    var limit = int.TryParse(http.Query["limit"], out var l) ? l : 12;
+    return Results.Json(new { items = all.Skip(offset).Take(limit).Select(t => new { id = t["id"]!.GetValue<string>(), name = t["name"]!.GetValue<string>(), description = t["description"]!.GetValue<string>(), revision = t["revision"]!.GetValue<string>() }), total = all.Count });
+});
+
+app.MapGet("/v1/integrations/arcgis/layout-templates/{id}", (HttpRequest http, string id) =>
+{
+    var (_, organization, failure) = Account(http);
+    if (failure is not null) return failure;
+    return templates.TryGetValue((organization!, id), out var template) ? Results.Json(template) : Error(404, "NOT_FOUND", "No existe esa plantilla.");
+});
+
+app.MapPut("/v1/integrations/arcgis/layout-templates/{id}", (HttpRequest http, string id, JsonObject body) =>
+{
+    var (_, organization, failure) = Account(http);
+    if (failure is not null) return failure;
+    lock (gate)
+    {
+        var current = templates.GetValueOrDefault((organization!, id));
+        if (current is not null && body["revision"]?.GetValue<string>() != current["revision"]!.GetValue<string>())
+            return Error(409, "REVISION_CONFLICT", "La plantilla cambió; vuelve a leerla.");
+        var saved = new JsonObject
+        {
+            ["id"] = id, ["name"] = body["name"]?.GetValue<string>() ?? "", ["description"] = body["description"]?.GetValue<string>() ?? "",
+            ["spec"] = body["spec"]?.DeepClone(), ["revision"] = Guid.NewGuid().ToString("N")
+        };
+        templates[(organization!, id)] = saved;
+        return Results.Json(saved);
+    }
+});
+
 app.MapGet("/v1/integrations/arcgis/releases/latest", (HttpRequest http) =>
     Account(http).Failure ?? Error(404, "NOT_FOUND", "No hay versiones publicadas."));
 

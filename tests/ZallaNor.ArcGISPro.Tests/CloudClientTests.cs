@@ -82,4 +82,21 @@ public sealed class CloudClientTests : IClassFixture<CloudServerFixture>, IDispo
         await after.RestoreSessionAsync();
         Assert.False(after.IsSignedIn);
     }
+    [Fact]
+    public async Task SavesListsAndReadsLayoutTemplatesAndRefusesAStaleRevision()
+    {
+        await _client.LoginAsync("ana@example.com", "secreto-123");
+        var id = Guid.NewGuid().ToString();
+        System.Text.Json.JsonElement Args(string json) => System.Text.Json.JsonDocument.Parse(json).RootElement;
+
+        await _client.LayoutTemplatesAsync(Args($$$"""{"action":"save","id":"{{{id}}}","name":"A4 vertical","spec":{"page":"A4"}}"""));
+        var listed = await _client.LayoutTemplatesAsync(Args("""{"action":"list","limit":200}"""));
+        var read = await _client.LayoutTemplatesAsync(Args($$$"""{"action":"get","id":"{{{id}}}"}"""));
+
+        Assert.Contains(listed.GetProperty("items").EnumerateArray(), t => t.GetProperty("id").GetString() == id);
+        Assert.Equal("A4", read.GetProperty("spec").GetProperty("page").GetString());
+        var stale = await Assert.ThrowsAsync<CloudApiException>(() => _client.LayoutTemplatesAsync(
+            Args($$$"""{"action":"save","id":"{{{id}}}","name":"B","spec":{},"revision":"viejo"}""")));
+        Assert.Equal(409, stale.StatusCode);
+    }
 }
