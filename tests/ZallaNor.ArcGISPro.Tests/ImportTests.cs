@@ -49,6 +49,19 @@ public sealed class ImportTests : IDisposable
         Assert.Equal("cancelled", Status(stopped));
     }
 
+    [Fact]
+    public async Task RunsCodeWithPythonAndReportsItsFailure()
+    {
+        var result = Path.Combine(_folder, "resultado.txt");
+        var ran = System.Text.Json.JsonSerializer.SerializeToElement(
+            await ArcGisImporter.RunCodeAsync($"open({System.Text.Json.JsonSerializer.Serialize(result)}, 'w').write('7')\nprint('hola')", result));
+        var failed = System.Text.Json.JsonSerializer.SerializeToElement(await ArcGisImporter.RunCodeAsync("raise ValueError('mal')", null));
+
+        Assert.Equal(("success", "hola", "7"), (ran.GetProperty("status").GetString(), ran.GetProperty("output").GetString()!.Trim(), ran.GetProperty("result").GetString()));
+        Assert.Equal("CODE_FAILED", failed.GetProperty("code").GetString());
+        Assert.Contains("mal", failed.GetProperty("message").GetString());
+    }
+
     private static string Status(ImportBatch batch) =>
         System.Text.Json.JsonSerializer.SerializeToElement(Assert.Single(batch.Results)).GetProperty("status").GetString()!;
 }
