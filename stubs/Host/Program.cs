@@ -1,6 +1,6 @@
 // Stand-in of the host program (ArcGIS Pro is not available here): it does the host's part and no
-// more. It reads the add-in's Config.daml, creates the module it declares and initializes it, waits
-// until stopped (Ctrl+C or SIGTERM), then unloads the module.
+// more. It creates the application object, reads the add-in's Config.daml, creates the module it
+// declares and initializes it, waits until stopped (Ctrl+C or SIGTERM), then unloads the module.
 using ArcGIS.Desktop.Framework;
 
 var assembly = typeof(ZallaNor.ArcGISPro.Services.AddinRuntime).Assembly;
@@ -9,6 +9,7 @@ var stopped = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stopped.TrySetResult(); };
 AppDomain.CurrentDomain.ProcessExit += (_, _) => stopped.TrySetResult();
 
+_ = new System.Windows.Application();
 foreach (var module in FrameworkApplication.LoadAddIn(daml, assembly))
     Console.WriteLine("Module initialized: " + module);
 Console.WriteLine("Add-in loaded; stop with Ctrl+C.");

@@ -1,3 +1,5 @@
+using System.Net.Sockets;
+using System.Text.Json;
 using ArcGIS.Desktop.Framework;
 using ZallaNor.ArcGISPro.Services;
 
@@ -22,5 +24,35 @@ public sealed class AddinTests
             FrameworkApplication.Close();
         }
         Assert.False(AddinRuntime.Current.IsListening);
+    }
+
+    [Fact]
+    public async Task TheBridgeAnswersOnlyRequestsWithItsTokenAndAsksForSignInBeforeCloudCommands()
+    {
+        var assembly = typeof(AddinRuntime).Assembly;
+        _ = System.Windows.Application.Current ?? new System.Windows.Application();
+        FrameworkApplication.LoadAddIn(Path.Combine(Path.GetDirectoryName(assembly.Location)!, "Config.daml"), assembly);
+        try
+        {
+            var token = AddinRuntime.Current.Token;
+            Assert.Equal("UNAUTHORIZED", (await SendAsync(new { token = "otro", command = "ping" })).GetProperty("code").GetString());
+            Assert.Equal("UNAUTHORIZED", (await SendAsync(new { command = "ping" })).GetProperty("code").GetString());
+            Assert.Equal("success", (await SendAsync(new { token, command = "ping" })).GetProperty("status").GetString());
+            Assert.False((await SendAsync(new { token, command = "zallanor_status" })).GetProperty("data").GetProperty("connected").GetBoolean());
+            Assert.Equal("LOGIN_REQUIRED", (await SendAsync(new { token, command = "zallanor_list_cloud" })).GetProperty("code").GetString());
+        }
+        finally
+        {
+            FrameworkApplication.Close();
+        }
+    }
+
+    private static async Task<JsonElement> SendAsync(object request)
+    {
+        using var client = new TcpClient();
+        await client.ConnectAsync("127.0.0.1", AddinRuntime.Port);
+        using var writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
+        await writer.WriteLineAsync(JsonSerializer.Serialize(request));
+        return JsonDocument.Parse((await new StreamReader(client.GetStream()).ReadLineAsync())!).RootElement;
     }
 }
