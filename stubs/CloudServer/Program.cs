@@ -2,7 +2,8 @@
 // endpoints, field names, status codes and error shapes that the add-in's CloudClient and
 // InstallPulse use, over HTTPS on 127.0.0.1 with a self-signed certificate it makes at start and
 // writes as PEM for the client to trust. Accounts, files, backups and entities are read from a data
-// folder into memory; sign-ins, registrations and deletions change that state for the run.
+// folder into memory (add-in releases from its releases/); sign-ins, registrations and deletions
+// change that state for the run.
 // Usage: CloudServer <port> <data folder> <certificate PEM path>
 using System.Collections.Concurrent;
 using System.Net;
@@ -225,8 +226,32 @@ app.MapPut("/v1/integrations/arcgis/layout-templates/{id}", (HttpRequest http, s
     }
 });
 
+// Releases of the add-in: the zips named ZallaNor-ArcGISPro-<version>.zip in the data folder's
+// releases/; the newest is offered.
+(Version Version, string Path)[] Releases() =>
+    Directory.Exists(Path.Combine(dataFolder, "releases"))
+        ? Directory.GetFiles(Path.Combine(dataFolder, "releases"), "ZallaNor-ArcGISPro-*.zip")
+            .Select(p => (Version.Parse(Path.GetFileNameWithoutExtension(p)["ZallaNor-ArcGISPro-".Length..]), p)).ToArray()
+        : [];
+
 app.MapGet("/v1/integrations/arcgis/releases/latest", (HttpRequest http) =>
-    Account(http).Failure ?? Error(404, "NOT_FOUND", "No hay versiones publicadas."));
+{
+    if (Account(http).Failure is { } failure) return failure;
+    var latest = Releases().OrderByDescending(r => r.Version).FirstOrDefault();
+    if (latest.Path is null) return Error(404, "NOT_FOUND", "No hay versiones publicadas.");
+    return Results.Json(new
+    {
+        version = latest.Version.ToString(), sizeBytes = new FileInfo(latest.Path).Length,
+        sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(latest.Path))).ToLowerInvariant()
+    });
+});
+
+app.MapGet("/v1/integrations/arcgis/releases/{version}/download", (HttpRequest http, string version) =>
+{
+    if (Account(http).Failure is { } failure) return failure;
+    var release = Releases().FirstOrDefault(r => r.Version.ToString() == version);
+    return release.Path is null ? Error(404, "NOT_FOUND", "No existe esa versión.") : Results.File(release.Path, "application/zip");
+});
 
 app.Start();
 Console.WriteLine($"Cloud replacement listening on {baseUrl}; certificate in {certificatePath}");

@@ -99,4 +99,23 @@ public sealed class CloudClientTests : IClassFixture<CloudServerFixture>, IDispo
             Args($$$"""{"action":"save","id":"{{{id}}}","name":"B","spec":{},"revision":"viejo"}""")));
         Assert.Equal(409, stale.StatusCode);
     }
+
+    [Fact]
+    public async Task TheUpdateCheckDownloadsANewerReleaseAndInstallsItsAddInOnExit()
+    {
+        var addins = Path.Combine(_folder, "AddIns");
+        var updater = new ArcGisUpdater(_client, _folder, "1.0.0", _ => { }, addins);
+
+        await updater.CheckAsync(userInitiated: true);
+        Assert.Equal("Inicia sesión para buscar actualizaciones.", updater.Status);
+        await _client.LoginAsync("ana@example.com", "secreto-123");
+        await updater.CheckAsync(userInitiated: true);
+        updater.ApplyOnExit();
+
+        Assert.StartsWith("Versión 1.1.0 descargada", updater.Status);
+        Assert.True(File.Exists(Path.Combine(addins, "ZallaNor.esriAddinX")));
+        var current = new ArcGisUpdater(_client, _folder, "1.1.0", _ => { }, addins);
+        await current.CheckAsync(userInitiated: true);
+        Assert.Equal("Complemento al día (1.1.0).", current.Status);
+    }
 }
