@@ -21,6 +21,10 @@ namespace ArcGIS.Desktop.Core
             var map = new Map("Mapa");
             items.Add(new MapProjectItem(map));
             MapView.Active = new MapView(map);
+            // One plain layout; its two "Texto" elements share a name, as real layouts can.
+            items.Add(new Layouts.LayoutProjectItem(new Layouts.Layout("Diseño",
+                new Layouts.Element("Marco de mapa"), new Layouts.Element("Título"), new Layouts.Element("Leyenda"),
+                new Layouts.Element("Texto"), new Layouts.Element("Texto"))));
         }
 
         /// <summary>The project open in the host; ARCGIS_PROJECT names its file.</summary>

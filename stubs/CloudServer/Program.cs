@@ -136,7 +136,8 @@ IResult List(HttpRequest http, string kind)
     var limit = int.TryParse(http.Query["limit"], out var l) ? l : 500;
     return Results.Json(new
     {
-        items = records.Values.Where(r => r["kind"]!.GetValue<string>() == kind && r["organizationId"]!.GetValue<string>() == organization)
+        // The general file listing holds the backups too; the backup listing holds only those.
+        items = records.Values.Where(r => (kind == "files" || r["kind"]!.GetValue<string>() == kind) && r["organizationId"]!.GetValue<string>() == organization)
             .OrderBy(r => r["id"]!.GetValue<string>()).Take(limit).Select(Listed)
     });
 }

@@ -5,6 +5,7 @@ using ZallaNor.ArcGISPro.Services;
 
 namespace ZallaNor.ArcGISPro.Tests;
 
+[Collection("Nube")]
 public sealed class AddinTests
 {
     [Fact]
@@ -43,6 +44,28 @@ public sealed class AddinTests
         }
         finally
         {
+            FrameworkApplication.Close();
+        }
+    }
+
+    [Fact]
+    public async Task TheBridgeSelectsOnlyElementsNamedOnceInAnExistingLayout()
+    {
+        var assembly = typeof(AddinRuntime).Assembly;
+        _ = System.Windows.Application.Current ?? new System.Windows.Application();
+        FrameworkApplication.LoadAddIn(Path.Combine(Path.GetDirectoryName(assembly.Location)!, "Config.daml"), assembly);
+        await AddinRuntime.Current.Cloud.LoginAsync("ana@example.com", "secreto-123");
+        try
+        {
+            var token = AddinRuntime.Current.Token;
+            var selected = await SendAsync(new { token, command = "select_layout_elements", @params = new { layout = "Diseño", elements = new[] { "Título", "Título" } } });
+            Assert.Equal("Título", Assert.Single(selected.GetProperty("data").GetProperty("selected").EnumerateArray()).GetString());
+            Assert.Equal("ELEMENT_NOT_FOUND", (await SendAsync(new { token, command = "select_layout_elements", @params = new { layout = "Diseño", elements = new[] { "Texto" } } })).GetProperty("code").GetString());
+            Assert.Equal("LAYOUT_NOT_FOUND", (await SendAsync(new { token, command = "select_layout_elements", @params = new { layout = "Otro", elements = new[] { "Título" } } })).GetProperty("code").GetString());
+        }
+        finally
+        {
+            await AddinRuntime.Current.Cloud.SignOutAsync();
             FrameworkApplication.Close();
         }
     }

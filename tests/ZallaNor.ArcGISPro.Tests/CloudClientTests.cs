@@ -2,7 +2,8 @@ using ZallaNor.ArcGISPro.Services;
 
 namespace ZallaNor.ArcGISPro.Tests;
 
-public sealed class CloudClientTests : IClassFixture<CloudServerFixture>, IDisposable
+[Collection("Nube")]
+public sealed class CloudClientTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("zallanor-cloud").FullName;
     private readonly string _url;
@@ -29,9 +30,10 @@ public sealed class CloudClientTests : IClassFixture<CloudServerFixture>, IDispo
         Assert.Equal("Campo Norte", _client.OrganizationName);
         Assert.Equal(new[] { "Finca Norte" }, (await _client.ListProjectsAsync()).Select(p => p.Name));
         var files = await _client.ListFilesAsync();
-        Assert.Contains(files, f => f.Name == "norte.geojson");
-        Assert.All(files, f => Assert.True(f.IsTransferPackage && f.IsLayerFile));
-        Assert.Equal("Finca Norte", Assert.Single(await _client.ListBackupsAsync()).ProjectName);
+        var backup = Assert.Single(await _client.ListBackupsAsync());
+        Assert.Equal("Finca Norte", backup.ProjectName);
+        Assert.Contains(files, f => f.Id == backup.Id);
+        Assert.All(files.Where(f => f.Id != backup.Id), f => Assert.True(f.IsTransferPackage && f.IsLayerFile));
     }
 
     [Fact]

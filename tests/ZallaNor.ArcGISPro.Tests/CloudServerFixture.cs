@@ -8,16 +8,23 @@ namespace ZallaNor.ArcGISPro.Tests;
 /// <summary>Starts the cloud replacement of stubs/ on a free port and trusts its certificate for the run.</summary>
 public sealed class CloudServerFixture : IDisposable
 {
+    /// <summary>Points the add-in's setting at the server's port before any test creates the runtime.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void PickPort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Environment.SetEnvironmentVariable("ZALLANOR_API_URL", "https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
+        listener.Stop();
+    }
+
     private readonly Process _server;
     private readonly X509Certificate2 _certificate;
 
     public CloudServerFixture()
     {
         var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = new Uri(Environment.GetEnvironmentVariable("ZALLANOR_API_URL")!).Port;
         var certificate = Path.Combine(Path.GetTempPath(), "zallanor-test-" + port + ".pem");
         var configuration = AppContext.BaseDirectory.Contains("Release") ? "Release" : "Debug";
         _server = Process.Start(new ProcessStartInfo("dotnet")
@@ -46,3 +53,6 @@ public sealed class CloudServerFixture : IDisposable
         _server.Dispose();
     }
 }
+
+[CollectionDefinition("Nube")]
+public sealed class CloudCollection : ICollectionFixture<CloudServerFixture> { }
