@@ -8,10 +8,14 @@ namespace ZallaNor.ArcGISPro.Tests;
 /// <summary>Starts the cloud replacement of stubs/ on a free port and trusts its certificate for the run.</summary>
 public sealed class CloudServerFixture : IDisposable
 {
-    /// <summary>Points the add-in's setting at the server's port before any test creates the runtime.</summary>
+    /// <summary>
+    /// Points the add-in's setting at the server's port before any test creates the runtime, and
+    /// Python at the arcpy stand-in.
+    /// </summary>
     [System.Runtime.CompilerServices.ModuleInitializer]
-    internal static void PickPort()
+    internal static void PointAtStandIns()
     {
+        Environment.SetEnvironmentVariable("PYTHONPATH", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/arcpy")));
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         Environment.SetEnvironmentVariable("ZALLANOR_API_URL", "https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);

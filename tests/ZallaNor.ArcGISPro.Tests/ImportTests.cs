@@ -17,22 +17,29 @@ public sealed class ImportTests : IDisposable
     }
 
     [Fact]
-    public async Task PackageGeoJsonBecomesAMapLayerAndDuplicatesFollowTheChoice()
+    public async Task PackageGeoJsonBecomesAFeatureClassLayerAndDuplicatesFollowTheChoice()
     {
         var file = Write("pozos.geojson", """{"type":"FeatureCollection","features":[{"type":"Feature","geometry":{"type":"Point","coordinates":[-3.7,40.4]},"properties":{"n":1}}]}""");
         var sources = await ZallaNorPackage.ExtractAsync(file, _folder);
+        var fresh = await ZallaNorPackage.ExtractAsync(file, _folder);
         var map = ArcGIS.Desktop.Core.Project.Current.GetItems<MapProjectItem>().First().GetMap();
         var before = map.GetLayersAsFlattenedList().Count;
 
         var first = await ArcGisImporter.ImportManyAsync(sources, DuplicateImportBehavior.Skip, null, default);
-        var again = await ArcGisImporter.ImportManyAsync(sources, DuplicateImportBehavior.Skip, null, default);
-        await ArcGisImporter.ImportManyAsync(sources, DuplicateImportBehavior.ReplaceExisting, null, default);
+        var again = await ArcGisImporter.ImportManyAsync(fresh, DuplicateImportBehavior.Skip, null, default);
+        await ArcGisImporter.ImportManyAsync(fresh, DuplicateImportBehavior.ReplaceExisting, null, default);
+        Assert.Equal(before + 1, map.GetLayersAsFlattenedList().Count);
+        Assert.Equal("success", Status(await ArcGisImporter.ImportManyAsync(fresh, DuplicateImportBehavior.Copy, null, default)));
 
         Assert.Equal("Mapa", first.Destination.MapName);
         Assert.Equal("success", Status(first));
         Assert.Equal("skipped", Status(again));
-        Assert.Equal(before + sources.Count, map.GetLayersAsFlattenedList().Count);
-        Assert.All(await ArcGisImporter.AlreadyImportedAsync(sources), Assert.True);
+        Assert.Equal(before + 2, map.GetLayersAsFlattenedList().Count);
+        Assert.All(await ArcGisImporter.AlreadyImportedAsync(fresh), Assert.True);
+        var featureClass = map.GetLayersAsFlattenedList().Last().GetPath().LocalPath;
+        Assert.Equal(first.Destination.GeodatabasePath, Path.GetDirectoryName(featureClass));
+        var table = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(featureClass, "tabla.json"))).RootElement;
+        Assert.Equal(("POINT", "n", 1), (table.GetProperty("geometry").GetString(), table.GetProperty("fields")[0].GetProperty("name").GetString(), table.GetProperty("rows").GetArrayLength()));
     }
 
     [Fact]
