@@ -43,6 +43,21 @@ public sealed class ImportTests : IDisposable
     }
 
     [Fact]
+    public async Task AFileLayerFromAFreshExtractionIsRecognisedByItsIdentity()
+    {
+        var archive = Path.Combine(_folder, "lindes.zip");
+        using (var zip = System.IO.Compression.ZipFile.Open(archive, System.IO.Compression.ZipArchiveMode.Create))
+        using (var writer = new StreamWriter(zip.CreateEntry("lindes.kml").Open()))
+            writer.Write("""<kml xmlns="http://www.opengis.net/kml/2.2"><Placemark><Point><coordinates>-3.7,40.4</coordinates></Point></Placemark></kml>""");
+        var first = await ArcGisImporter.ImportManyAsync(await ZallaNorPackage.ExtractAsync(archive, _folder), DuplicateImportBehavior.Skip, null, default);
+        var fresh = await ZallaNorPackage.ExtractAsync(archive, _folder);
+
+        Assert.Equal("success", Status(first));
+        Assert.Equal("skipped", Status(await ArcGisImporter.ImportManyAsync(fresh, DuplicateImportBehavior.Skip, null, default)));
+        Assert.Equal(new[] { true }, await ArcGisImporter.AlreadyImportedAsync(fresh));
+    }
+
+    [Fact]
     public async Task AnInvalidGeoJsonIsReportedAsAnErrorAndAStopCancelsTheRest()
     {
         var bad = new LayerSource(Write("mixto.geojson", """{"type":"FeatureCollection","features":[{"type":"Feature","geometry":{"type":"Point","coordinates":[0,0]},"properties":{}},{"type":"Feature","geometry":{"type":"LineString","coordinates":[[0,0],[1,1]]},"properties":{}}]}"""), "mixto", "geojson");
