@@ -468,6 +468,7 @@ public sealed class AddinRuntime
                 // whose continuations stay on the UI thread.
                 try { result = await await Application.Current.Dispatcher.InvokeAsync(() => DispatchAsync(command, args)).Task; }
                 finally { _operations.Release(); }
+                RecordActivity(command, args, JsonSerializer.SerializeToElement(result));
                 await writer.WriteLineAsync(JsonSerializer.Serialize(result));
             }
             catch (OperationCanceledException) { }
@@ -1054,6 +1055,28 @@ public sealed class AddinRuntime
     {
         // Logging must never crash the caller; losing one diagnostic line is harmless.
         try { File.AppendAllText(Path.Combine(DataDirectory, "complemento.log"), DateTimeOffset.Now.ToString("O") + " " + text + Environment.NewLine); }
+        catch { }
+    }
+
+    /// <summary>
+    /// Appends one line to the activity log for a command covered by Claude's permissions that ran:
+    /// the time, the command, its status and what it changed. A refused or failed command is left
+    /// out.
+    /// </summary>
+    private void RecordActivity(string command, JsonElement args, JsonElement reply)
+    {
+        if (command is not ("apply_symbology" or "add_vector_layer" or "add_raster_layer" or "zallanor_import" or "execute_code")) return;
+        var status = reply.GetProperty("status").GetString();
+        if (status == "error") return;
+        var changed = command switch
+        {
+            "apply_symbology" => $"simbología {args.GetProperty("lyrx_path")} en la capa {args.GetProperty("layer")}",
+            "zallanor_import" => $"{reply.GetProperty("counts").GetProperty("imported")} capas cargadas en el mapa {reply.GetProperty("destination").GetProperty("map_name")}",
+            "execute_code" => "código ejecutado",
+            _ => $"capa {reply.GetProperty("data").GetProperty("layer")} añadida al mapa {reply.GetProperty("data").GetProperty("map")}"
+        };
+        // Like Log, a lost line never fails the command.
+        try { File.AppendAllText(ActivityLogPath, DateTimeOffset.Now.ToString("O") + " " + command + " " + status + ": " + changed + Environment.NewLine); }
         catch { }
     }
 

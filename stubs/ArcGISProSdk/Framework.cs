@@ -29,6 +29,8 @@ namespace ArcGIS.Desktop.Framework
         public static IReadOnlyList<string> LoadAddIn(string damlPath, System.Reflection.Assembly assembly)
         {
             var loaded = new List<string>();
+            // The host has its project open, with its map view active, before add-ins load.
+            _ = ArcGIS.Desktop.Core.Project.Current;
             foreach (var element in XDocument.Load(damlPath).Descendants())
             {
                 var id = (string?)element.Attribute("id");

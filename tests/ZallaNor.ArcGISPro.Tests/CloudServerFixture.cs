@@ -10,11 +10,17 @@ public sealed class CloudServerFixture : IDisposable
 {
     /// <summary>
     /// Points the add-in's setting at the server's port before any test creates the runtime, and
-    /// Python at the arcpy stand-in.
+    /// Python at the arcpy stand-in. The user's folders are fresh ones, of a computer where QGIS 3
+    /// was opened once.
     /// </summary>
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void PointAtStandIns()
     {
+        var home = Directory.CreateTempSubdirectory("zallanor-home").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
+        Directory.CreateDirectory(Path.Combine(home, "data"));
+        Directory.CreateDirectory(Path.Combine(home, "config", "QGIS", "QGIS3", "profiles", "default"));
         Environment.SetEnvironmentVariable("PYTHONPATH", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/arcpy")));
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

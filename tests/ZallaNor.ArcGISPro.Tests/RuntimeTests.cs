@@ -30,4 +30,16 @@ public sealed class RuntimeTests
         Assert.Equal((false, true), runtime.ClaudePermissions);
         runtime.SetClaudePermissions(true, true);
     }
+
+    [Fact]
+    public async Task TheStartInstallsTheBundledQgisPluginInEachProfileAndEnablesIt()
+    {
+        var log = Path.Combine(AddinRuntime.Current.DataDirectory, "complemento.log");
+        for (var wait = 0; wait < 300 && !(File.Exists(log) && File.ReadAllText(log).Contains("QGIS:")); wait++) await Task.Delay(100);
+        var profile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QGIS", "QGIS3", "profiles", "default");
+
+        Assert.Contains("QGIS: 1 perfiles nuevos", File.ReadAllText(log));
+        Assert.Contains("name=ZallaNor", File.ReadAllText(Path.Combine(profile, "python", "plugins", "zallanor", "metadata.txt")));
+        Assert.Contains("zallanor=true", File.ReadAllText(Path.Combine(profile, "QGIS", "QGIS3.ini")));
+    }
 }

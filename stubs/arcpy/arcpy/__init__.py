@@ -1,10 +1,12 @@
 """Stand-in of ArcGIS Pro's arcpy (the host's Python library is not available here), with only the
-members that the add-in's GeoJsonImport.pyt calls. A file geodatabase is a folder and each feature
+members that the add-in's toolboxes and bridge snippets call. The 'CURRENT' project is the one the
+SDK stand-in hands to a tool in the JSON file that ARCGIS_CURRENT_PROJECT names. A file geodatabase is a folder and each feature
 class a folder in it holding tabla.json: geometry type, Z flag, spatial reference, fields and rows
 (shape as lists of [x, y, z] per part, then the values)."""
 import json
 import os
 import shutil
+import sys
 from types import SimpleNamespace
 
 _TYPES = {"SHORT": int, "LONG": int, "DOUBLE": float, "TEXT": str}
@@ -119,6 +121,50 @@ class _InsertCursor(object):
             json.dump(self.data, table)
 
 
+def AddMessage(message):
+    print(message)
+
+
+def AddError(message):
+    print(message, file=sys.stderr)
+
+
+class _Layer(object):
+    def __init__(self, name, path):
+        self.name, self.dataSource, self.symbology = name, path, None
+
+
+class _Map(object):
+    def __init__(self, name, layers):
+        self.name = name
+        self._layers = [_Layer(layer["name"], layer["path"]) for layer in layers]
+
+    def listLayers(self):
+        return list(self._layers)
+
+
+class _ArcGISProject(object):
+    def __init__(self, aprx_path):
+        if aprx_path != "CURRENT" or "ARCGIS_CURRENT_PROJECT" not in os.environ:
+            raise OSError(aprx_path)
+        with open(os.environ["ARCGIS_CURRENT_PROJECT"], encoding="utf-8") as project:
+            data = json.load(project)
+        self.filePath = data["path"]
+        self._maps = [_Map(item["name"], item["layers"]) for item in data["maps"]]
+        self.activeMap = next((item for item in self._maps if item.name == data["active_map"]), None)
+
+    def listMaps(self):
+        return list(self._maps)
+
+
+def _apply_symbology_from_layer(in_layer, in_symbology_layer):
+    if not os.path.isfile(in_symbology_layer):
+        raise RuntimeError("ERROR 000732: no existe " + in_symbology_layer)
+    in_layer.symbology = in_symbology_layer
+
+
 management = SimpleNamespace(CreateFileGDB=_create_file_gdb, Delete=_delete,
-                             CreateFeatureclass=_create_feature_class, AddField=_add_field)
+                             CreateFeatureclass=_create_feature_class, AddField=_add_field,
+                             ApplySymbologyFromLayer=_apply_symbology_from_layer)
+mp = SimpleNamespace(ArcGISProject=_ArcGISProject)
 da = SimpleNamespace(InsertCursor=_InsertCursor)
