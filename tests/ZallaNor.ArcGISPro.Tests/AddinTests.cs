@@ -30,9 +30,7 @@ public sealed class AddinTests
     [Fact]
     public async Task TheBridgeAnswersOnlyRequestsWithItsTokenAndAsksForSignInBeforeCloudCommands()
     {
-        var assembly = typeof(AddinRuntime).Assembly;
-        _ = System.Windows.Application.Current ?? new System.Windows.Application();
-        FrameworkApplication.LoadAddIn(Path.Combine(Path.GetDirectoryName(assembly.Location)!, "Config.daml"), assembly);
+        Start();
         try
         {
             var token = AddinRuntime.Current.Token;
@@ -68,9 +66,7 @@ public sealed class AddinTests
     [Fact]
     public async Task TheStartPreparesTheConnectorsPythonAndPointsClaudeAtIt()
     {
-        var assembly = typeof(AddinRuntime).Assembly;
-        _ = System.Windows.Application.Current ?? new System.Windows.Application();
-        FrameworkApplication.LoadAddIn(Path.Combine(Path.GetDirectoryName(assembly.Location)!, "Config.daml"), assembly);
+        Start();
         try
         {
             var config = AddinRuntime.ClaudeConfigPaths()[0];
@@ -126,11 +122,16 @@ public sealed class AddinTests
         }
     }
 
-    private static async Task<string> StartSignedInAsync()
+    private static void Start()
     {
         var assembly = typeof(AddinRuntime).Assembly;
         _ = System.Windows.Application.Current ?? new System.Windows.Application();
         FrameworkApplication.LoadAddIn(Path.Combine(Path.GetDirectoryName(assembly.Location)!, "Config.daml"), assembly);
+    }
+
+    private static async Task<string> StartSignedInAsync()
+    {
+        Start();
         await AddinRuntime.Current.Cloud.LoginAsync("ana@example.com", "secreto-123");
         return AddinRuntime.Current.Token;
     }
