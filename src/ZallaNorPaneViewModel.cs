@@ -889,7 +889,8 @@ internal class ZallaNorPaneViewModel : ArcGIS.Desktop.Framework.Contracts.DockPa
     /// <summary>
     /// Rebuilds the organization list from the session and selects the current one by writing the
     /// field directly, which bypasses the switching setter. RunAsync calls this after every
-    /// operation, so a session that ends during an operation clears the data here.
+    /// operation, so a session that ends during an operation clears the account's data here; a local
+    /// preview opened without an account stays.
     /// </summary>
     private void UpdateAccount()
     {
@@ -904,7 +905,7 @@ internal class ZallaNorPaneViewModel : ArcGIS.Desktop.Framework.Contracts.DockPa
         NotifyPropertyChanged(nameof(ShowLogin));
         NotifyPropertyChanged(nameof(ShowOrganizationSelector));
         NotifyPropertyChanged(nameof(ShowProjectsEmpty));
-        if (!IsAuthenticated)
+        if (!IsAuthenticated && (Projects.Count > 0 || _downloadCache.Count > 0))
             ClearAccountData();
         UpdateAccess();
     }

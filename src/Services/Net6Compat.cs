@@ -135,11 +135,15 @@ internal static class Net6Compat
             && left.AsValue().TryGetValue(out decimal a)
             && right.AsValue().TryGetValue(out decimal b))
             return a == b;
+        // A hand-built char reports as String too, so it is read as its one-character text.
         if (kind == JsonValueKind.String)
-            return left.GetValue<string>() == right.GetValue<string>();
+            return Text(left) == Text(right);
         // The leftovers are true, false and numbers that do not fit in a decimal. These must match
         // in their serialized form.
         return left.ToJsonString() == right.ToJsonString();
+
+        static string Text(JsonNode node)
+            => node.AsValue().TryGetValue(out char c) ? c.ToString() : node.GetValue<string>();
     }
 
     /// <summary>

@@ -1,6 +1,6 @@
 /*
  * Copies a QGIS plugin folder into each profile under the user's QGIS3+ folders and turns it on in
- * each profile's QGIS*.ini. Run checks the source metadata, then lists and hashes the source files
+ * each profile's QGIS<major>.ini. Run checks the source metadata, then lists and hashes the source files
  * once. Next it walks the roots yielded by Roots, and for each profile that is not a link it calls
  * InstallInto and then Enable. InstallInto copies into a temporary sibling folder and checks the
  * hash before swapping folders through Retry. If the swap fails, it moves the previous copy back.
@@ -286,15 +286,16 @@ public static class QgisPluginInstaller
         {
             // After success, old holds the replaced copy and fresh no longer exists. After a
             // failure, fresh holds the partial copy. Both are removed, and delete errors are
-            // ignored.
+            // ignored; old stays when it could not be put back, as the profile's only copy.
             TryDelete(fresh);
-            TryDelete(old);
+            if (Directory.Exists(target))
+                TryDelete(old);
         }
 
         return exists ? Outcome.Updated : Outcome.Installed;
     }
 
-    // Dejar el complemento habilitado en los QGIS*.ini del perfil.
+    // Dejar el complemento habilitado en los QGIS<versión>.ini del perfil.
     // Si no hay ninguno todavía, se escribe uno con la sección
     // [PythonPlugins] y el complemento.
 
@@ -310,9 +311,11 @@ public static class QgisPluginInstaller
         if (Directory.Exists(settings) && IsLink(settings))
             return false;
 
-        // Every QGIS*.ini that is not a link is edited, not only the one for this major version.
+        // Every QGIS<major>.ini that is not a link is edited, not only the one for this major
+        // version; other QGIS*.ini files, such as QGISCUSTOMIZATION3.ini, are not settings.
         string[] inis = Directory.Exists(settings)
-            ? Directory.GetFiles(settings, "QGIS*.ini").Where(path => !IsLink(path)).ToArray()
+            ? Directory.GetFiles(settings, "QGIS*.ini").Where(path => !IsLink(path)
+                && int.TryParse(Path.GetFileNameWithoutExtension(path)[4..], out _)).ToArray()
             : Array.Empty<string>();
 
         // With no ini, a new one is named after the major version, for example QGIS3.ini for 3.

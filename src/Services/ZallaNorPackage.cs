@@ -596,7 +596,7 @@ public static class ZallaNorPackage
             throw new InvalidDataException("Versión de respaldo Android desconocida. Este complemento admite formatVersion 1.");
         // A plain object with none of these keys returns false, so unrelated JSON files in a
         // package are not read as survey data.
-        if (!transferencia && !o.ContainsKey("formatVersion") && !o.ContainsKey("project") &&
+        if (!transferencia && !o.ContainsKey("formatVersion") && !o.ContainsKey("proyecto") && !o.ContainsKey("project") &&
             !o.ContainsKey("projects") && !content.ContainsKey("features") && !content.ContainsKey("draw") &&
             !content.ContainsKey("capas") && !content.ContainsKey("elementos") && !content.ContainsKey("plots") && !content.ContainsKey("parcelas")) return false;
         // Each "capas" entry is written under its own layer name, then the top-level draw list

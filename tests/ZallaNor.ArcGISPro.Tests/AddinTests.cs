@@ -1,5 +1,6 @@
 using System.Net.Sockets;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using ArcGIS.Desktop.Framework;
 using ZallaNor.ArcGISPro.Services;
 
@@ -74,6 +75,7 @@ public sealed class AddinTests
             var command = JsonDocument.Parse(File.ReadAllText(config)).RootElement.GetProperty("mcpServers").GetProperty("arcgis_pro_v2").GetProperty("command").GetString()!;
             Assert.Equal(Path.Combine(AddinRuntime.Current.DataDirectory, "python", "bin", "python"), command);
             Assert.True(File.Exists(command));
+            Assert.True(Net6Compat.DeepEquals(new JsonObject { ["a"] = 'x' }, JsonNode.Parse("""{"a":"x"}""")));
         }
         finally
         {

@@ -20,7 +20,8 @@ public sealed class CloudServerFixture : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
         Directory.CreateDirectory(Path.Combine(home, "data"));
-        Directory.CreateDirectory(Path.Combine(home, "config", "QGIS", "QGIS3", "profiles", "default"));
+        Directory.CreateDirectory(Path.Combine(home, "config", "QGIS", "QGIS3", "profiles", "default", "QGIS"));
+        File.WriteAllText(Path.Combine(home, "config", "QGIS", "QGIS3", "profiles", "default", "QGIS", "QGISCUSTOMIZATION3.ini"), "[General]\n");
         Environment.SetEnvironmentVariable("PYTHONPATH", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/arcpy")));
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -28,4 +28,15 @@ public sealed class PackageTests : IDisposable
         Assert.All(layers, layer => Assert.True(File.Exists(layer.Path)));
         Assert.Contains(layers, layer => GeoJsonLayer.Read(layer.Path).GeometryType == "POLYLINE");
     }
+
+    [Fact]
+    public async Task ReadsTheTreesOfAProjectSavedAsPlainJson()
+    {
+        var json = Path.Combine(_folder, "inventario.json");
+        File.WriteAllText(json, """{"proyecto":{"nombre":"Monte"},"arboles":[{"lat":40.4,"lon":-3.7,"especie":"Pino"}]}""");
+
+        var layer = Assert.Single(await ZallaNorPackage.ExtractAsync(json, _folder));
+
+        Assert.Equal("POINT", GeoJsonLayer.Read(layer.Path).GeometryType);
+    }
 }

@@ -41,5 +41,6 @@ public sealed class RuntimeTests
         Assert.Contains("QGIS: 1 perfiles nuevos", File.ReadAllText(log));
         Assert.Contains("name=ZallaNor", File.ReadAllText(Path.Combine(profile, "python", "plugins", "zallanor", "metadata.txt")));
         Assert.Contains("zallanor=true", File.ReadAllText(Path.Combine(profile, "QGIS", "QGIS3.ini")));
+        Assert.Equal("[General]\n", File.ReadAllText(Path.Combine(profile, "QGIS", "QGISCUSTOMIZATION3.ini")));
     }
 }
