@@ -796,8 +796,8 @@ public sealed class AddinRuntime
             // capa_N picks row N-1 only when 1 ≤ N ≤ Count. For example, with 5 rows capa_3 gives
             // index 2, while capa_0 or capa_9 falls through to name matching and fails unless a
             // layer has that exact name.
-            if (key.StartsWith("capa_", StringComparison.Ordinal) && int.TryParse(key.AsSpan(5), out var one) && one > 0 && one <= sources.Count)
-                match = sources[one - 1];
+            if (key.StartsWith("capa_", StringComparison.Ordinal) && int.TryParse(key.AsSpan(5), out var position) && position > 0 && position <= sources.Count)
+                match = sources[position - 1];
             else
             {
                 var named = sources.Where(l => l.Name == key).ToArray();

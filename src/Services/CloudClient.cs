@@ -955,12 +955,12 @@ public sealed class CloudClient : IDisposable
 
         // The id's letters and digits, at most 32, prefix the file, so a hyphenated 36-character
         // GUID gives its 32 hex digits. An id with none of them is replaced by a random GUID.
-        var visibleID = string.Concat(id.Where(char.IsLetterOrDigit));
-        if (visibleID.Length == 0)
+        var visibleId = string.Concat(id.Where(char.IsLetterOrDigit));
+        if (visibleId.Length == 0)
         {
-            visibleID = Guid.NewGuid().ToString("N");
+            visibleId = Guid.NewGuid().ToString("N");
         }
-        var destination = Path.Combine(safeDirectory, $"{visibleID[..Math.Min(visibleID.Length, 32)]}_{safeName}");
+        var destination = Path.Combine(safeDirectory, $"{visibleId[..Math.Min(visibleId.Length, 32)]}_{safeName}");
         // The leading dot and random name keep partial files apart from finished ones.
         var temporary = Path.Combine(safeDirectory, $".zallanor-{Guid.NewGuid():N}.part");
         try

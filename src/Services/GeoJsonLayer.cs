@@ -145,8 +145,8 @@ public sealed class GeoJsonLayer
         // Point and MultiPoint count as different kinds, while LineString with MultiLineString, or
         // Polygon with MultiPolygon, map to one kind and may mix.
         if (geometries.Count != 1) throw new GeoJsonFormatException("La clase requiere un solo tipo de geometría. Separa puntos, multipuntos, líneas y polígonos.");
-        var geometryType2 = geometries.Single()!;
-        var used = new HashSet<string>(SystemFields(geometryType2), StringComparer.OrdinalIgnoreCase);
+        var layerGeometryType = geometries.Single()!;
+        var used = new HashSet<string>(SystemFields(layerGeometryType), StringComparer.OrdinalIgnoreCase);
 
         var fields = new List<GeoJsonField>(names.Count);
         foreach (var original in names)
@@ -170,7 +170,7 @@ public sealed class GeoJsonLayer
                 values[column] = Convert(propertyGroups[index].Get(fields[column].Original), fields[column].Type);
             result.Add(new GeoJsonFeature(geometry, values));
         }
-        return new GeoJsonLayer(geometryType2, hasZ, fields, result);
+        return new GeoJsonLayer(layerGeometryType, hasZ, fields, result);
     }
 
     /// <summary>

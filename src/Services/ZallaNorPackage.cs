@@ -721,10 +721,10 @@ public static class ZallaNorPackage
                 // -70.66", ignoring case. Otherwise the text is split on commas, semicolons or
                 // spaces and must give exactly two parts, latitude first. "-33.45, -70.66" works,
                 // but "-33,45 -70,66" splits into four parts and is skipped.
-                var utm = System.Text.RegularExpressions.Regex.Match(coordinate,
+                var labelled = System.Text.RegularExpressions.Regex.Match(coordinate,
                     @"^\s*Lat(?:itud)?\s*:?\s*([-+]?\d+(?:\.\d+)?)\s+Lon(?:gitud)?\s*:?\s*([-+]?\d+(?:\.\d+)?)\s*$",
                     System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                var parts = utm.Success ? new[] { utm.Groups[1].Value, utm.Groups[2].Value } :
+                var parts = labelled.Success ? new[] { labelled.Groups[1].Value, labelled.Groups[2].Value } :
                     coordinate.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                 if (parts.Length != 2 || !double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var parsedLat) ||
                     !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var parsedLon))
