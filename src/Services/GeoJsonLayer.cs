@@ -605,10 +605,10 @@ public sealed class GeoJsonLayer
         // An ASCII digit as the first rune, or a first rune that is not a letter, digit or
         // underscore, gets an F prefix, while other Unicode digits get none. E.g. "2 km" gives
         // "F2_km" and "@x" gives "F_x".
-        if (first.Value is >= 0x30 and <= 0x39 || (!System.Text.Rune.IsLetter(first) && !System.Text.Rune.IsDigit(first) && first.Value != 0x5F))
+        if (first.Value is >= '0' and <= '9' || (!Rune.IsLetter(first) && !Rune.IsDigit(first) && first.Value != '_'))
             builder.Append('F');
         foreach (var rune in runes)
-            builder.Append(System.Text.Rune.IsLetter(rune) || System.Text.Rune.IsDigit(rune) || rune.Value == 0x5F ? rune.ToString() : "_");
+            builder.Append(Rune.IsLetter(rune) || Rune.IsDigit(rune) || rune.Value == '_' ? rune.ToString() : "_");
         // Cut after prefixing to 64 runes; a reserved word such as "select" then gets a trailing
         // underscore.
         var candidate = Cut(builder.ToString(), 64);

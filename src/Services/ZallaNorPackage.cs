@@ -246,9 +246,9 @@ public static class ZallaNorPackage
             if (++context.EntryCount > MaxEntries) throw new InvalidDataException("El paquete excede el límite de 10 000 archivos.");
             // The upper 16 bits of ExternalAttributes hold the Unix mode on archives made on Unix.
             // Masking with 0xF000 isolates the file type, and FIFO, character device, block device
-            // and symbolic link are rejected. Bit 0x400 is the Windows reparse-point attribute.
+            // and symbolic link are rejected, as is the Windows reparse-point attribute.
             var mode = (entry.ExternalAttributes >> 16) & 0xF000;
-            if (mode is 0x1000 or 0x2000 or 0x6000 or 0xA000 || (entry.ExternalAttributes & 0x00000400) != 0)
+            if (mode is 0x1000 or 0x2000 or 0x6000 or 0xA000 || (entry.ExternalAttributes & (int)FileAttributes.ReparsePoint) != 0)
                 throw new InvalidDataException("El ZIP contiene enlaces o archivos especiales, que no están permitidos.");
             var target = SafeArchivePath(destination, entry.FullName);
             // The declared length is checked before anything is read; negative lengths are
@@ -296,9 +296,8 @@ public static class ZallaNorPackage
                             for (var counter = 2; ; counter++)
                             {
                                 componentBase = Path.Combine(directory, stem + "_" + counter);
-                                var componentBaseCandidate = componentBase;
                                 var baseUsed = reserved.Any(path => ArchiveComponentPath(path).Base
-                                        .Equals(componentBaseCandidate, StringComparison.OrdinalIgnoreCase))
+                                        .Equals(componentBase, StringComparison.OrdinalIgnoreCase))
                                     || componentBases.Values.Contains(componentBase, StringComparer.OrdinalIgnoreCase);
                                 if (!baseUsed) break;
                             }
@@ -785,7 +784,7 @@ public static class ZallaNorPackage
         {
             // Properties are aligned per family file, not across the whole input.
             NormalizeSchema(group.Value);
-            var collection = new JsonArray(group.Value.Select(f => (JsonNode?)f).ToArray());
+            var collection = new JsonArray(group.Value.ToArray());
             var json = new JsonObject { ["type"] = "FeatureCollection", ["features"] = collection };
             var fileName = LayerIdentity.DisplayName(name);
             // The geometry label is appended only when the input mixes families, so a
